@@ -1626,10 +1626,10 @@ namespace MagicFolderCreator
                                                 {
                                                     // Only files directly inside the folder are moved,
                                                     // and the comparison ignores case. The stored folder
-                                                    // path must end in a backslash to match. For
-                                                    // example, "C:\A\f.txt" has directory "C:\A", and
+                                                    // path must end in the directory separator to match. For
+                                                    // example, on Windows "C:\A\f.txt" has directory "C:\A", and
                                                     // "C:\A" + "\" equals "C:\A\".
-                                                    if (System.IO.Path.GetDirectoryName(strOldPath2).ToLower() + "\\" == strOldFPath.ToLower())
+                                                    if (System.IO.Path.GetDirectoryName(strOldPath2).ToLower() + System.IO.Path.DirectorySeparatorChar == strOldFPath.ToLower())
                                                     {
                                                         strNewPath2 = strNewFPath + System.IO.Path.GetFileName(strOldPath2);
                                                     }
