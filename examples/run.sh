@@ -14,4 +14,3 @@ until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do sleep 0.2; done
 run=""
 [ -n "${DISPLAY:-}" ] || run="xvfb-run -a"
 $run mono examples/MagicFolderExample/bin/Debug/net48/MagicFolderExample.exe "$work/MagicFolderExample.log"
-echo "Log: $work/MagicFolderExample.log"

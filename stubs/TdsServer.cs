@@ -38,6 +38,8 @@ sealed class TdsServer(string databaseFile)
         var runner = new TSqlRunner(sqlite);
         NetworkStream stream = client.GetStream();
         byte packetId = 0;
+        // The descriptor of the connection's transaction, as its ENVCHANGE tokens carry it.
+        var transaction = new byte[8];
         try
         {
             while (ReadMessage(stream, out byte type, out byte status) is byte[] payload)
@@ -55,7 +57,7 @@ sealed class TdsServer(string databaseFile)
                     case 0x10: Login(payload, w); break;
                     case 0x01: Batch(runner, Encoding.Unicode.GetString(payload.AsSpan(SkipHeaders(payload))), new Dictionary<string, object?>(), w); break;
                     case 0x03: Rpc(runner, payload, w); break;
-                    case 0x0E: Transaction(runner, payload, w); break;
+                    case 0x0E: Transaction(runner, payload, w, transaction); break;
                     case 0x06: w.Done(0xFD, 0x20, 0, 0); break;
                     default: throw new InvalidDataException("TDS packet type " + type + " is not served.");
                 }
@@ -141,25 +143,23 @@ sealed class TdsServer(string databaseFile)
         w.Done(0xFD, 0, 0, 0);
     }
 
-    static void Transaction(TSqlRunner runner, byte[] payload, TokenWriter w)
+    static void Transaction(TSqlRunner runner, byte[] payload, TokenWriter w, byte[] descriptor)
     {
         int request = BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(SkipHeaders(payload)));
-        var descriptor = new byte[9];
-        descriptor[0] = 8;
         switch (request)
         {
             case 5:
                 runner.Begin();
-                BinaryPrimitives.WriteInt64LittleEndian(descriptor.AsSpan(1), Interlocked.Increment(ref lastTransaction));
-                w.EnvChange(8, descriptor[1..], Array.Empty<byte>());
+                BinaryPrimitives.WriteInt64LittleEndian(descriptor, Interlocked.Increment(ref lastTransaction));
+                w.EnvChange(8, descriptor, Array.Empty<byte>());
                 break;
             case 7:
                 runner.Commit();
-                w.EnvChange(9, Array.Empty<byte>(), descriptor[1..]);
+                w.EnvChange(9, Array.Empty<byte>(), descriptor);
                 break;
             case 8:
                 runner.Rollback();
-                w.EnvChange(10, Array.Empty<byte>(), descriptor[1..]);
+                w.EnvChange(10, Array.Empty<byte>(), descriptor);
                 break;
             default:
                 w.Error("Transaction request " + request + " is not served.");
@@ -181,7 +181,7 @@ sealed class TdsServer(string databaseFile)
                 w.Done(done, 0x11, (ushort)(result.Columns != null ? 0xC1 : 0), result.RowCount);
             });
         }
-        catch (Exception ex) when (ex is SqliteException or TSqlException or FormatException)
+        catch (Exception ex)
         {
             w.Error(ex.Message);
             if (!inProc) w.Done(done, 0x02, 0, 0);

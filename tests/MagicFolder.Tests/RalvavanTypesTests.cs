@@ -56,12 +56,17 @@ namespace MagicFolderCreator.Tests
         }
 
         [Fact]
-        public void AListWithNoRowsLeavesInfoEmpty()
+        public void AListWithNoRowsLeavesInfoEmptyAndFlashesTheWarning()
         {
             standIns.WriteServers();
             try
             {
-                Assert.Empty(new RalvavanTypes().info);
+                List<Form> messageBoxes = new List<Form>();
+                List<Form> flashes = new List<Form>();
+
+                Assert.Empty(LoadWatchingForms(messageBoxes, flashes).info);
+                Assert.Empty(messageBoxes);
+                Assert.Single(flashes);
             }
             finally
             {
@@ -74,31 +79,50 @@ namespace MagicFolderCreator.Tests
         {
             // The stand-in answers an "Error" table when it can't read the servers file.
             File.WriteAllText(standIns.ServersFile, "not a server list");
-            List<Form> closed = new List<Form>();
-            Timer timer = new Timer();
-            timer.Interval = 200;
-            timer.Tick += delegate
-            {
-                // The flash message has no border and closes by itself.
-                foreach (Form form in ToArray(Application.OpenForms))
-                {
-                    if (form.FormBorderStyle != FormBorderStyle.None && !closed.Contains(form))
-                    {
-                        closed.Add(form);
-                        form.Close();
-                    }
-                }
-            };
-            timer.Start();
             try
             {
-                Assert.Empty(new RalvavanTypes().info);
-                Assert.Equal(3, closed.Count);
+                List<Form> messageBoxes = new List<Form>();
+                List<Form> flashes = new List<Form>();
+
+                Assert.Empty(LoadWatchingForms(messageBoxes, flashes).info);
+                Assert.Equal(3, messageBoxes.Count);
+                Assert.Single(flashes);
             }
             finally
             {
-                timer.Dispose();
                 standIns.WriteServers("SQLServer");
+            }
+        }
+
+        /// <summary>
+        /// Loads the server list while a timer notes the windows shown: message boxes, which it
+        /// closes, and borderless flash messages, which close by themselves.
+        /// </summary>
+        static RalvavanTypes LoadWatchingForms(List<Form> messageBoxes, List<Form> flashes)
+        {
+            using (Timer timer = new Timer())
+            {
+                timer.Interval = 200;
+                timer.Tick += delegate
+                {
+                    foreach (Form form in ToArray(Application.OpenForms))
+                    {
+                        if (form.FormBorderStyle == FormBorderStyle.None)
+                        {
+                            if (!flashes.Contains(form))
+                            {
+                                flashes.Add(form);
+                            }
+                        }
+                        else if (!messageBoxes.Contains(form))
+                        {
+                            messageBoxes.Add(form);
+                            form.Close();
+                        }
+                    }
+                };
+                timer.Start();
+                return new RalvavanTypes();
             }
         }
 
