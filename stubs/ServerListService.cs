@@ -18,7 +18,19 @@ sealed class ServerListService(string serversFile)
         listener.Start();
         new Thread(() =>
         {
-            while (true) Answer(listener.GetContext());
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                try
+                {
+                    Answer(context);
+                }
+                catch (Exception ex)
+                {
+                    // The caller went away: the next call is served as usual.
+                    Console.Error.WriteLine(ex.Message);
+                }
+            }
         }) { IsBackground = true }.Start();
     }
 

@@ -62,24 +62,26 @@ sealed class TdsServer(string databaseFile)
                     default: throw new InvalidDataException("TDS packet type " + type + " is not served.");
                 }
                 byte[] data = w.ToArray();
-                for (int offset = 0; offset < data.Length || offset == 0; offset += PacketSize - 8)
+                int offset = 0;
+                do
                 {
                     int length = Math.Min(PacketSize - 8, data.Length - offset);
                     var packet = new byte[length + 8];
                     packet[0] = 0x04;
-                    packet[1] = (byte)(offset + length >= data.Length ? 0x01 : 0x00);
+                    packet[1] = (byte)(offset + length == data.Length ? 0x01 : 0x00);
                     BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)packet.Length);
                     packet[5] = 0x33;
                     packet[6] = ++packetId;
                     Buffer.BlockCopy(data, offset, packet, 8, length);
                     stream.Write(packet);
-                    if (data.Length == 0) break;
-                }
+                    offset += length;
+                } while (offset < data.Length);
             }
         }
-        catch (Exception ex) when (ex is IOException or SocketException or EndOfStreamException)
+        catch (Exception ex)
         {
-            // The client went away.
+            // The client went away, or sent what is not served: this connection ends.
+            if (ex is not (IOException or SocketException or EndOfStreamException)) Console.Error.WriteLine(ex.Message);
         }
         runner.Rollback();
     }

@@ -13,7 +13,7 @@ namespace RALVAVAN.Message
 	public class iMindMessages
 	{
 		// Shown once all tries to load the server list have failed.
-		public static string n21 = "Failed to load the database server list from the RALVAVAN Web Services. Check your network and firewall settings, then try again.";
+		public const string n21 = "Failed to load the database server list from the RALVAVAN Web Services. Check your network and firewall settings, then try again.";
 
 		// The text shown when the server list could not be fetched, with the detail of the failure.
 		public static string n17(string detail)
