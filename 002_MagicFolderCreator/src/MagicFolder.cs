@@ -1019,6 +1019,7 @@ namespace MagicFolderCreator
                             }
                             if (strResult==null)
                             {
+                                trans.Rollback();
                                 continue;
                             }
                             int localPathKey = Convert.ToInt32(strResult);
@@ -1038,6 +1039,7 @@ namespace MagicFolderCreator
                             }
                             if (strResult == null)
                             {
+                                trans.Rollback();
                                 continue;
                             }
                             int globalPathKey = Convert.ToInt32(strResult);
@@ -1546,7 +1548,7 @@ namespace MagicFolderCreator
                                             cmd.CommandText = null;
                                             break;
                                     }
-                                    if (cmd.CommandText != null)
+                                    if (!String.IsNullOrEmpty(cmd.CommandText))
                                     {
                                         //QUERY: Update the path
                                         cmd.Parameters["@pLocalID"].Value = localPathKey;
@@ -1811,8 +1813,21 @@ namespace MagicFolderCreator
         /// <returns></returns>
         public ArrayList SearchFilesWithinAFolder(string s)
         {
-            // This always returns null.
-            return null;
+            ArrayList alStuff = SearchFoldersAndSubFoldersInDatabase(s);
+            if (alStuff == null)
+            {
+                return null;
+            }
+            ArrayList alFiles = new ArrayList();
+            foreach (MagicFileType magicFile in alStuff)
+            {
+                // Files in subfolders are left out, compared as the exactMatch rename compares.
+                if (System.IO.Path.GetDirectoryName(magicFile.Path).ToLower() + System.IO.Path.DirectorySeparatorChar == s.ToLower())
+                {
+                    alFiles.Add(magicFile);
+                }
+            }
+            return alFiles;
         }//eof function
 
         /// <summary>
@@ -1882,7 +1897,7 @@ namespace MagicFolderCreator
                                 cmd.Parameters.AddWithValue(strParam, "%" + str + "%");
                                 // Only the first term starts the condition. Every other term is
                                 // joined with AND.
-                                if (str == strs[0])
+                                if (intTerm == 1)
                                 {
                                     strCommand = strCommand + "Path LIKE " + strParam;
                                 }
@@ -1921,8 +1936,7 @@ namespace MagicFolderCreator
                                     magicFile.Path = dr["Path"].ToString();
                                     magicFile.Time = dr["LastAccess"].ToString();
                                     magicFile.Description = dr["Description"].ToString();
-                                    // Entries from FileTable are tagged "folder".
-                                    magicFile.Type = "folder";
+                                    magicFile.Type = "file";
                                     alStuff.Add(magicFile);
                                 }
                             }
@@ -2013,7 +2027,7 @@ namespace MagicFolderCreator
                             {
                                 string strParam = "@pTerm" + intTerm++;
                                 cmd.Parameters.AddWithValue(strParam, "%" + str + "%");
-                                if (str == strs[0])
+                                if (intTerm == 1)
                                 {
                                     strCommand = strCommand + "(URL LIKE " + strParam;
                                 }
@@ -2032,7 +2046,7 @@ namespace MagicFolderCreator
                             if (str != null && str != "")
                             {
                                 string strParam = "@pTerm" + intTerm++;
-                                if (str == strs[0])
+                                if (intTerm == 1)
                                 {
                                     strCommand = strCommand + " OR (Title LIKE " + strParam;
                                 }
@@ -2162,7 +2176,7 @@ namespace MagicFolderCreator
                             {
                                 string strParam = "@pTerm" + intTerm++;
                                 cmd.Parameters.AddWithValue(strParam, "%" + str + "%");
-                                if (str == strs[0])
+                                if (intTerm == 1)
                                 {
                                     strCommand = strCommand + "Path LIKE " + strParam;
                                 }

@@ -39,14 +39,17 @@ namespace MagicFolderExample
             BackgroundWorker worker = new BackgroundWorker();
             worker.WorkerReportsProgress = true;
             DoWorkEventArgs e = new DoWorkEventArgs(null);
-            Print("Files with 'rome'", folder.SearchFilesInDatabase("rome", worker, e));
-            Print("Web pages with 'rome guide'", folder.SearchWebInDatabase("rome guide", worker, e));
+            Print("Files with 'rome colosseum rome'", folder.SearchFilesInDatabase("rome colosseum rome", worker, e));
+            Print("Web pages with 'rome guide rome'", folder.SearchWebInDatabase("rome guide rome", worker, e));
             Print("Folders with 'photos'", folder.SearchFoldersInDatabase("photos", worker, e));
             Print("Files under /home/user/Photos/", folder.SearchFoldersAndSubFoldersInDatabase("/home/user/Photos/"));
+            Print("Files directly inside /home/user/Photos/", folder.SearchFilesWithinAFolder("/home/user/Photos/"));
+            Print("Files directly inside /home/user/Photos/Rome/", folder.SearchFilesWithinAFolder("/home/user/Photos/Rome/"));
 
             MagicFolder rename = new MagicFolder(conn);
             rename.AddUri("/home/user/Photos/Roma/", "Roma", "/home/user/Photos/Rome/");
-            Console.WriteLine("Renamed folder to /home/user/Photos/Roma/: " + rename.RenameUriToDatabase(false, worker, e));
+            rename.AddUri("http://www.example.com/roma", "Roma", "http://www.example.com/rome");
+            Console.WriteLine("Renamed folder to /home/user/Photos/Roma/, passed over the web page: " + rename.RenameUriToDatabase(false, worker, e));
             Print("Files under /home/user/Photos/", folder.SearchFoldersAndSubFoldersInDatabase("/home/user/Photos/"));
 
             MagicFolder wipe = new MagicFolder(conn);
@@ -58,8 +61,9 @@ namespace MagicFolderExample
             remove.addTopic("travel");
             remove.addTopic("rome");
             remove.Save();
+            remove.AddUri("/home/user/Photos/Roma/missing.jpg");
             remove.AddUri("/home/user/Photos/Roma/colosseum.jpg");
-            Console.WriteLine("Removed the file from folder " + remove.ID + ": " + remove.DeleteUriFromDatabase_NOTWORKING_YET());
+            Console.WriteLine("Passed over a file not stored, removed the file from folder " + remove.ID + ": " + remove.DeleteUriFromDatabase_NOTWORKING_YET());
             Print("Files with 'colosseum'", folder.SearchFilesInDatabase("colosseum", worker, e));
         }
 

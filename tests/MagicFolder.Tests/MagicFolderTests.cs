@@ -135,9 +135,10 @@ namespace MagicFolderCreator.Tests
             folder.AddUri("/home/test/job6/green/pear.txt");
             Assert.True(folder.SaveUriToDatabase());
 
-            ArrayList found = folder.SearchFilesInDatabase("job6 apple", Worker(), e);
+            ArrayList found = folder.SearchFilesInDatabase("job6 apple job6", Worker(), e);
 
             Assert.Equal(new string[] { "/home/test/job6/green/apple.txt", "/home/test/job6/red/apple.txt" }, Paths(found));
+            Assert.Equal("file", ((MagicFileType)found[0]).Type);
         }
 
         [Fact]
@@ -159,7 +160,7 @@ namespace MagicFolderCreator.Tests
             folder.AddUri("http://www.example.com/job7/rome", "Guide");
             Assert.True(folder.SaveUriToDatabase());
 
-            ArrayList found = folder.SearchWebInDatabase("rome guide", Worker(), e);
+            ArrayList found = folder.SearchWebInDatabase("rome guide rome", Worker(), e);
 
             Assert.Equal(new string[] { "http://www.example.com/job7/b", "http://www.example.com/job7/rome/guide" }, Sorted(Paths(found)));
         }
@@ -169,7 +170,7 @@ namespace MagicFolderCreator.Tests
         {
             MagicFolder folder = FolderWith("job8", "/home/test/job8/music/jazz/", "/home/test/job8/music/rock/", "/home/test/job8/films/jazz/");
 
-            ArrayList found = folder.SearchFoldersInDatabase("job8 jazz", Worker(), e);
+            ArrayList found = folder.SearchFoldersInDatabase("job8 jazz job8", Worker(), e);
 
             Assert.Equal(new string[] { "/home/test/job8/films/jazz/", "/home/test/job8/music/jazz/" }, Sorted(Paths(found)));
         }
@@ -185,12 +186,25 @@ namespace MagicFolderCreator.Tests
         }
 
         [Fact]
-        public void RenamesAFileAndAFolderWithEveryFileUnderIt()
+        public void ListsOnlyTheFilesDirectlyInsideAFolder()
         {
-            FolderWith("job10", "/home/test/job10/old.txt", "/home/test/job10/docs/", "/home/test/job10/docs/a.txt", "/home/test/job10/docs/sub/b.txt");
+            MagicFolder folder = FolderWith("job13", "/home/test/job13/a/x.txt", "/home/test/job13/a/sub/y.txt");
+
+            ArrayList found = folder.SearchFilesWithinAFolder("/home/test/job13/A/");
+
+            Assert.Equal(new string[] { "/home/test/job13/a/x.txt" }, Paths(found));
+            Assert.Equal("file", ((MagicFileType)found[0]).Type);
+            Assert.Null(folder.SearchFilesWithinAFolder(""));
+        }
+
+        [Fact]
+        public void RenamesAFileAndAFolderWithEveryFileUnderItAndPassesOverAWebPage()
+        {
+            FolderWith("job10", "/home/test/job10/old.txt", "/home/test/job10/docs/", "/home/test/job10/docs/a.txt", "/home/test/job10/docs/sub/b.txt", "http://www.example.com/job10");
             MagicFolder rename = new MagicFolder(SqlConnectionString);
             rename.AddUri("/home/test/job10/new.txt", "new.txt", "/home/test/job10/old.txt");
             rename.AddUri("/home/test/job10/papers/", "papers", "/home/test/job10/docs/");
+            rename.AddUri("http://www.example.com/job10/new", "new", "http://www.example.com/job10");
 
             Assert.True(rename.RenameUriToDatabase(false, Worker(), e));
             Assert.Equal(1, Count("FileTable WHERE Path=@p0", "/home/test/job10/new.txt"));
@@ -199,6 +213,7 @@ namespace MagicFolderCreator.Tests
                 Paths(rename.SearchFoldersAndSubFoldersInDatabase("/home/test/job10/papers/")));
             Assert.Equal(0, Count("FileTable WHERE Path=@p0 OR Path LIKE @p1", "/home/test/job10/old.txt", "/home/test/job10/docs/%"));
             Assert.Equal(0, Count("FolderTable WHERE Path=@p0", "/home/test/job10/docs/"));
+            Assert.Equal(1, Count("WebPage WHERE URL=@p0", "http://www.example.com/job10"));
         }
 
         [Fact]
@@ -237,6 +252,7 @@ namespace MagicFolderCreator.Tests
             long two = Convert.ToInt64(FolderWith("job12 two", path).ID);
             long item = GlobalIDOfFile(path);
             MagicFolder remove = SavedFolder("job12 one");
+            remove.AddUri("/home/test/job12/missing.txt");
             remove.AddUri(path);
 
             Assert.True(remove.DeleteUriFromDatabase_NOTWORKING_YET());
