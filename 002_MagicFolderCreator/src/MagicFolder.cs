@@ -1631,7 +1631,7 @@ namespace MagicFolderCreator
                                                     // path must end in the directory separator to match. For
                                                     // example, on Windows "C:\A\f.txt" has directory "C:\A", and
                                                     // "C:\A" + "\" equals "C:\A\".
-                                                    if (System.IO.Path.GetDirectoryName(strOldPath2).ToLower() + System.IO.Path.DirectorySeparatorChar == strOldFPath.ToLower())
+                                                    if (IsDirectlyInside(strOldPath2, strOldFPath))
                                                     {
                                                         strNewPath2 = strNewFPath + System.IO.Path.GetFileName(strOldPath2);
                                                     }
@@ -1821,13 +1821,22 @@ namespace MagicFolderCreator
             ArrayList alFiles = new ArrayList();
             foreach (MagicFileType magicFile in alStuff)
             {
-                // Files in subfolders are left out, compared as the exactMatch rename compares.
-                if (System.IO.Path.GetDirectoryName(magicFile.Path).ToLower() + System.IO.Path.DirectorySeparatorChar == s.ToLower())
+                // Files in subfolders are left out.
+                if (IsDirectlyInside(magicFile.Path, s))
                 {
                     alFiles.Add(magicFile);
                 }
             }
             return alFiles;
+        }//eof function
+
+        /// <summary>
+        /// True when the directory of path, ignoring case, is folder; folder must end in the
+        /// directory separator.
+        /// </summary>
+        private static bool IsDirectlyInside(string path, string folder)
+        {
+            return System.IO.Path.GetDirectoryName(path).ToLower() + System.IO.Path.DirectorySeparatorChar == folder.ToLower();
         }//eof function
 
         /// <summary>
