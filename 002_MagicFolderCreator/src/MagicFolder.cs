@@ -1373,12 +1373,17 @@ namespace MagicFolderCreator
 
                             if (mfUri.Type == FolderType)
                             {
+                                // The stored value is taken with the directory separator that
+                                // stored folders end in, so the prefix match below takes the folder
+                                // and what is under it, and no sibling: "C:\A" finds "C:\A\" and
+                                // "C:\A\x\", not "C:\AB\".
+                                if (!strNewPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                                {
+                                    strNewPath += System.IO.Path.DirectorySeparatorChar;
+                                }
                                 string strCommand = "IF EXISTS(SELECT TOP 1 Path FROM FolderTable WHERE Path LIKE @pLikePath)";
                                 strCommand = strCommand + " SELECT ALL Path From FolderTable WHERE Path LIKE @pLikePath";
                                 strCommand = strCommand + " ELSE SELECT '' Path";
-                                // This prefix match also catches sibling folders that share the
-                                // prefix. For example, the stored value "C:\A" also matches
-                                // "C:\AB".
                                 cmd.Parameters["@pLikePath"].Value = strNewPath + "%";
                                 cmd.CommandText = strCommand;
                                 using (SqlDataReader dr = cmd.ExecuteReader())
@@ -1406,9 +1411,9 @@ namespace MagicFolderCreator
                                                 else
                                                 {
                                                     // This branch runs when the row is no longer than
-                                                    // the prefix, meaning it is the folder itself. The
-                                                    // whole row is appended to the replacement.
-                                                    lstNewPath.Add(strOldPath + strPath);
+                                                    // the prefix, meaning it is the folder itself, which
+                                                    // takes the replacement.
+                                                    lstNewPath.Add(strOldPath);
                                                 }
                                             }
                                         }

@@ -200,10 +200,12 @@ namespace MagicFolderCreator.Tests
         [Fact]
         public void RenamesAFileAndAFolderWithEveryFileUnderItAndPassesOverAWebPage()
         {
-            FolderWith("job10", "/home/test/job10/old.txt", "/home/test/job10/docs/", "/home/test/job10/docs/a.txt", "/home/test/job10/docs/sub/b.txt", "http://www.example.com/job10");
+            FolderWith("job10", "/home/test/job10/old.txt", "/home/test/job10/docs/", "/home/test/job10/docs/a.txt", "/home/test/job10/docs/sub/b.txt", "http://www.example.com/job10",
+                "/home/test/job10/docs2/", "/home/test/job10/docs2/c.txt");
             MagicFolder rename = new MagicFolder(SqlConnectionString);
             rename.AddUri("/home/test/job10/new.txt", "new.txt", "/home/test/job10/old.txt");
-            rename.AddUri("/home/test/job10/papers/", "papers", "/home/test/job10/docs/");
+            // The stored folder named without its separator; its sibling docs2 is not renamed.
+            rename.AddUri("/home/test/job10/papers/", "papers", "/home/test/job10/docs");
             rename.AddUri("http://www.example.com/job10/new", "new", "http://www.example.com/job10");
 
             Assert.True(rename.RenameUriToDatabase(false, Worker(), e));
@@ -214,6 +216,8 @@ namespace MagicFolderCreator.Tests
             Assert.Equal(0, Count("FileTable WHERE Path=@p0 OR Path LIKE @p1", "/home/test/job10/old.txt", "/home/test/job10/docs/%"));
             Assert.Equal(0, Count("FolderTable WHERE Path=@p0", "/home/test/job10/docs/"));
             Assert.Equal(1, Count("WebPage WHERE URL=@p0", "http://www.example.com/job10"));
+            Assert.Equal(1, Count("FolderTable WHERE Path=@p0", "/home/test/job10/docs2/"));
+            Assert.Equal(1, Count("FileTable WHERE Path=@p0", "/home/test/job10/docs2/c.txt"));
         }
 
         [Fact]
