@@ -1747,8 +1747,17 @@ namespace MagicFolderCreator
                                                     cmd.ExecuteNonQuery();
                                                 }
                                             }
+                                            catch (SqlException)
+                                            {
+                                                // A database error fails the item, and its
+                                                // transaction is rolled back.
+                                                throw;
+                                            }
                                             catch
                                             {
+                                                // Any other error passes over this file, such as
+                                                // the empty path of the 0 row given when no file
+                                                // is under the folder.
                                             }
                                         }
                                     }
