@@ -1947,9 +1947,8 @@ namespace MagicFolderCreator
                                     {
                                         intPercentage = 0;
                                     }
-                                    // worker and e must be non-null here. Any exception from them
-                                    // is caught below, and the rows read so far are still
-                                    // returned.
+                                    // worker and e must be non-null here. Any exception from them,
+                                    // or from the read, fails the search.
                                     if (worker.CancellationPending == true)
                                     {
                                         e.Cancel = true;
@@ -1966,6 +1965,7 @@ namespace MagicFolderCreator
                             catch (System.Exception exWhile)
                             {
                                 string strDebug = exWhile.Message;
+                                throw;
                             }
                         }
                     }
@@ -2111,6 +2111,7 @@ namespace MagicFolderCreator
                             catch (System.Exception exWhile)
                             {
                                 string strDebug = exWhile.Message;
+                                throw;
                             }
                         }
                     }
@@ -2241,6 +2242,7 @@ namespace MagicFolderCreator
                             catch (System.Exception exWhile)
                             {
                                 string strDebug = exWhile.Message;
+                                throw;
                             }
                         }
                     }
