@@ -307,9 +307,9 @@ namespace MagicFolderCreator
         /// <returns>Returns true if save was successful. False if failure.</returns>
         public bool SaveUriToDatabase()
         {
-            // This reflects only the last processed item. An early failure is hidden if a later
-            // item succeeds.
+            // False when any item failed, even if a later item succeeds.
             bool bRet = false;
+            bool bFailed = false;
             if (uris_ == null)
             {
                 return false;
@@ -526,6 +526,7 @@ namespace MagicFolderCreator
                             catch (Exception ex)
                             {
                                 bRet = false;
+                                bFailed = true;
                                 if (DBConnection.dbLog != null)
                                 {
                                     DBConnection.dbLog.Write("MagicFolder.SaveUriToDatabase():\t" + ex.Message);
@@ -574,7 +575,7 @@ namespace MagicFolderCreator
                     }
                 }
             }
-            if (bRet)
+            if (bRet && !bFailed)
             {
                 return true;
             }
@@ -589,8 +590,9 @@ namespace MagicFolderCreator
         /// <returns></returns>
         public bool WipeUriFromDatabase()
         {
-            // As in SaveUriToDatabase, this result reflects only the last processed item.
+            // As in SaveUriToDatabase, this result is false when any item failed.
             bool bRet = false;
+            bool bFailed = false;
             if (uris_ == null)
             {
                 return false;
@@ -821,6 +823,7 @@ namespace MagicFolderCreator
                         catch (Exception ex)
                         {
                             bRet = false;
+                            bFailed = true;
                             if (DBConnection.dbLog != null)
                             {
                                 DBConnection.dbLog.Write("MagicFolder.SaveUriToDatabase():\t" + ex.Message);
@@ -864,7 +867,7 @@ namespace MagicFolderCreator
                     }
                 }
             }
-            if (bRet)
+            if (bRet && !bFailed)
             {
                 return true;
             }
@@ -878,6 +881,7 @@ namespace MagicFolderCreator
         public bool DeleteUriFromDatabase_NOTWORKING_YET()
         {
             bool bRet = false;
+            bool bFailed = false;
             if (uris_ == null)
             {
                 return false;
@@ -1088,6 +1092,7 @@ namespace MagicFolderCreator
                         catch (Exception ex)
                         {
                             bRet = false;
+                            bFailed = true;
                             if (DBConnection.dbLog != null)
                             {
                                 DBConnection.dbLog.Write("MagicFolder.SaveUriToDatabase():\t" + ex.Message);
@@ -1131,7 +1136,7 @@ namespace MagicFolderCreator
                     }
                 }
             }
-            if (bRet)
+            if (bRet && !bFailed)
             {
                 return true;
             }
@@ -1147,6 +1152,7 @@ namespace MagicFolderCreator
         public bool RenameUriToDatabase(bool exactMatch, BackgroundWorker worker, DoWorkEventArgs e)
         {
             bool bRet = false;
+            bool bFailed = false;
             if (uris_ == null)
             {
                 return false;
@@ -1771,6 +1777,7 @@ namespace MagicFolderCreator
                         catch (Exception ex)
                         {
                             bRet = false;
+                            bFailed = true;
                             if (DBConnection.dbLog != null)
                             {
                                 DBConnection.dbLog.Write("MagicFolder.SaveUriToDatabase():\t" + ex.Message);
@@ -1813,7 +1820,7 @@ namespace MagicFolderCreator
                     }
                 }
             }
-            if (bRet)
+            if (bRet && !bFailed)
             {
                 return true;
             }
