@@ -58,7 +58,7 @@ namespace MagicFolderCreator {
                 StringBuilder sBuilder = new StringBuilder("(");
 
                 for (i = 0; i < Count; i++)
-                    sBuilder.AppendFormat(i == 0 ? "'{0}-{1}'" : ",'{0}-{1}'", ((Keyword)List[i]).ID, i+1);
+                    sBuilder.AppendFormat(i == 0 ? "'{0}'" : ",'{0}'", ((Keyword)List[i]).ID);
 
                 sBuilder.Append(")");
 
