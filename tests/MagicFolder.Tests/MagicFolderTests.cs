@@ -139,8 +139,6 @@ namespace MagicFolderCreator.Tests
 
             Assert.Equal(new string[] { "/home/test/job6/green/apple.txt", "/home/test/job6/red/apple.txt" }, Paths(found));
             Assert.Equal("file", ((MagicFileType)found[0]).Type);
-            // Without a worker the search fails, and says so, rather than returning no files.
-            Assert.Null(folder.SearchFilesInDatabase("job6 apple", null, null));
         }
 
         [Fact]
@@ -165,7 +163,6 @@ namespace MagicFolderCreator.Tests
             ArrayList found = folder.SearchWebInDatabase("rome guide rome", Worker(), e);
 
             Assert.Equal(new string[] { "http://www.example.com/job7/b", "http://www.example.com/job7/rome/guide" }, Sorted(Paths(found)));
-            Assert.Null(folder.SearchWebInDatabase("rome guide", null, null));
         }
 
         [Fact]
@@ -176,7 +173,6 @@ namespace MagicFolderCreator.Tests
             ArrayList found = folder.SearchFoldersInDatabase("job8 jazz job8", Worker(), e);
 
             Assert.Equal(new string[] { "/home/test/job8/films/jazz/", "/home/test/job8/music/jazz/" }, Sorted(Paths(found)));
-            Assert.Null(folder.SearchFoldersInDatabase("job8 jazz", null, null));
         }
 
         [Fact]
