@@ -7,7 +7,7 @@ cd "$(dirname "$0")/.."
 dotnet build MagicFolder.sln -v q -nologo > /dev/null
 work=$(mktemp -d)
 dotnet stubs/bin/RalvavanStubs.dll --tds-port 14330 --database "$work/MagicFolder.db" \
-    --schema 002_MagicFolderCreator/MagicFolder.sql --http-port 18080 --servers stubs/servers.xml &
+    --schema MagicFolderCreator/MagicFolder.sql --http-port 18080 --servers stubs/servers.xml &
 stubs=$!
 trap 'kill $stubs' EXIT
 until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do sleep 0.2; done

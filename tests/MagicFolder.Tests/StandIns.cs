@@ -12,7 +12,7 @@ namespace MagicFolderCreator.Tests
 {
     /// <summary>
     /// Starts the stand-ins of stubs/ on 127.0.0.1 with a new database made from
-    /// 002_MagicFolderCreator/MagicFolder.sql, and a servers file naming that SQL Server stand-in.
+    /// MagicFolderCreator/MagicFolder.sql, and a servers file naming that SQL Server stand-in.
     /// </summary>
     public class StandIns : IDisposable
     {
@@ -34,7 +34,7 @@ namespace MagicFolderCreator.Tests
             WriteServers("SQLServer");
             stubs = Process.Start(new ProcessStartInfo("dotnet",
                 "\"" + Path.Combine(root, "stubs/bin/RalvavanStubs.dll") + "\" --tds-port 14331 --database \"" + Path.Combine(work, "MagicFolder.db")
-                + "\" --schema \"" + Path.Combine(root, "002_MagicFolderCreator/MagicFolder.sql") + "\" --http-port 18081 --servers \"" + ServersFile + "\"")
+                + "\" --schema \"" + Path.Combine(root, "MagicFolderCreator/MagicFolder.sql") + "\" --http-port 18081 --servers \"" + ServersFile + "\"")
             { UseShellExecute = false });
             foreach (int port in new int[] { 14331, 18081 })
             {
