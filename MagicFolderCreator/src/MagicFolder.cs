@@ -1370,12 +1370,9 @@ namespace MagicFolderCreator
                             cmd.Parameters["@pLikePath"].Value = "";
                             cmd.Parameters["@pNewPath"].Value = "";
 
-                            // In this method, "New" names hold the stored value (OldPath) and
-                            // "Old" names hold the replacement (Path). The lists follow the
-                            // database role instead: lstOldPath holds stored paths and lstNewPath
-                            // holds replacements.
-                            string strNewPath = mfUri.OldPath;
-                            string strOldPath = mfUri.Path;
+                            // "Old" names hold the stored path, "New" names its replacement.
+                            string strOldPath = mfUri.OldPath;
+                            string strNewPath = mfUri.Path;
 
                             if (mfUri.Type == FolderType)
                             {
@@ -1383,14 +1380,14 @@ namespace MagicFolderCreator
                                 // stored folders end in, so the prefix match below takes the folder
                                 // and what is under it, and no sibling: "C:\A" finds "C:\A\" and
                                 // "C:\A\x\", not "C:\AB\".
-                                if (!strNewPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                                if (!strOldPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                                 {
-                                    strNewPath += System.IO.Path.DirectorySeparatorChar;
+                                    strOldPath += System.IO.Path.DirectorySeparatorChar;
                                 }
                                 string strCommand = "IF EXISTS(SELECT TOP 1 Path FROM FolderTable WHERE Path LIKE @pLikePath)";
                                 strCommand = strCommand + " SELECT ALL Path From FolderTable WHERE Path LIKE @pLikePath";
                                 strCommand = strCommand + " ELSE SELECT '' Path";
-                                cmd.Parameters["@pLikePath"].Value = strNewPath + "%";
+                                cmd.Parameters["@pLikePath"].Value = strOldPath + "%";
                                 cmd.CommandText = strCommand;
                                 using (SqlDataReader dr = cmd.ExecuteReader())
                                 {
@@ -1401,25 +1398,25 @@ namespace MagicFolderCreator
                                             // The item's own (stored, replacement) pair is added
                                             // once for every row read, so it is processed several
                                             // times when several folders match.
-                                            lstNewPath.Add(strOldPath);
-                                            lstOldPath.Add(strNewPath);
+                                            lstNewPath.Add(strNewPath);
+                                            lstOldPath.Add(strOldPath);
                                             string strPath = dr["Path"].ToString();
                                             if (strPath != null && strPath != "")
                                             {
                                                 lstOldPath.Add(strPath.ToString());
-                                                if (strPath.Length > strNewPath.Length)
+                                                if (strPath.Length > strOldPath.Length)
                                                 {
                                                     // The stored prefix is swapped for the replacement.
                                                     // For example, stored "C:\A\", replacement "C:\B\"
                                                     // and row "C:\A\x\" give "C:\B\x\".
-                                                    lstNewPath.Add(strOldPath + strPath.Substring(strNewPath.Length));
+                                                    lstNewPath.Add(strNewPath + strPath.Substring(strOldPath.Length));
                                                 }
                                                 else
                                                 {
                                                     // This branch runs when the row is no longer than
                                                     // the prefix, meaning it is the folder itself, which
                                                     // takes the replacement.
-                                                    lstNewPath.Add(strOldPath);
+                                                    lstNewPath.Add(strNewPath);
                                                 }
                                             }
                                         }
@@ -1433,14 +1430,14 @@ namespace MagicFolderCreator
                             else if (mfUri.Type == FileType)
                             {
                                 cmd.CommandText = fileSQL.ToString();
-                                lstOldPath.Add(strNewPath);
-                                lstNewPath.Add(strOldPath);
+                                lstOldPath.Add(strOldPath);
+                                lstNewPath.Add(strNewPath);
                             }
                             else if (mfUri.Type == WebType)
                             {
                                 cmd.CommandText = webSQL.ToString();
-                                lstOldPath.Add(strNewPath);
-                                lstNewPath.Add(strOldPath);
+                                lstOldPath.Add(strOldPath);
+                                lstNewPath.Add(strNewPath);
                             }
                             for (int intC2 = 0; intC2 < lstOldPath.Count; intC2++)
                             {
