@@ -1680,7 +1680,7 @@ namespace MagicFolderCreator
                                                 
                                                 if (strLocalID != null && strLocalID != "")
                                                 {
-                                                    cmd.CommandText = "SELECT Top 1 GlobalID FROM GlobalID WHERE Type=6 AND LocalID=" + strLocalID;
+                                                    cmd.CommandText = "SELECT Top 1 GlobalID FROM GlobalID WHERE Type=" + FileType + " AND LocalID=" + strLocalID;
                                                     string strGId = "";
                                                     obj = cmd.ExecuteScalar();
                                                     if (obj != null)
@@ -1703,7 +1703,7 @@ namespace MagicFolderCreator
                                                     {
                                                         //find that old global id, recopy its network to new global id and del old
                                                         //we know the global id so we just use it?
-                                                        cmd.CommandText = "SELECT Top 1 GlobalID FROM GlobalID WHERE Type=6 AND LocalID=" + intC;
+                                                        cmd.CommandText = "SELECT Top 1 GlobalID FROM GlobalID WHERE Type=" + FileType + " AND LocalID=" + intC;
                                                         string strFindOld = "";
                                                         obj = cmd.ExecuteScalar();
                                                         if (obj != null)
