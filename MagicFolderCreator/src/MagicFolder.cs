@@ -101,8 +101,6 @@ namespace MagicFolderCreator
         /// </summary>
         public void Save()
         {
-            // This is only a placeholder text. Topic.Save replaces it through the shared cmd.
-            string strCommandText = "SELECT 1";
             object obj = null;
             // No connection string means nothing is saved and ID keeps its previous value.
             if (connectionString == "" || connectionString == null)
@@ -134,7 +132,9 @@ namespace MagicFolderCreator
                         System.Threading.Thread.Sleep(200);
                     }
                     //SAVE TOPICS//
-                    SqlCommand cmd = new SqlCommand(strCommandText, conn);
+                    // "SELECT 1" is only a placeholder text. Topic.Save replaces it through the
+                    // shared cmd.
+                    SqlCommand cmd = new SqlCommand("SELECT 1", conn);
                     // All topic inserts and the folder lookup or insert share this one
                     // transaction. It is committed only after id_ is known.
                     SqlTransaction trans = conn.BeginTransaction();
@@ -1403,7 +1403,7 @@ namespace MagicFolderCreator
                                             string strPath = dr["Path"].ToString();
                                             if (strPath != null && strPath != "")
                                             {
-                                                lstOldPath.Add(strPath.ToString());
+                                                lstOldPath.Add(strPath);
                                                 if (strPath.Length > strOldPath.Length)
                                                 {
                                                     // The stored prefix is swapped for the replacement.
@@ -1421,9 +1421,9 @@ namespace MagicFolderCreator
                                             }
                                         }
                                     }
-                                    catch (System.Exception exWhile)
+                                    catch (System.Exception)
                                     {
-                                        string strDebug = exWhile.Message;
+                                        // The rows read so far are kept.
                                     }
                                 }
                             }
@@ -1595,16 +1595,15 @@ namespace MagicFolderCreator
                                             {
                                                 while (dr.Read())
                                                 {
-                                                    string strC = dr["LocalID"].ToString();
                                                     // All ids are buffered first because the reader must
                                                     // be closed before the same connection runs the
                                                     // update commands.
-                                                    arFilePaths.Add(Convert.ToInt32(strC));
+                                                    arFilePaths.Add(Convert.ToInt32(dr["LocalID"].ToString()));
                                                 }
                                             }
-                                            catch (System.Exception exWhile)
+                                            catch (System.Exception)
                                             {
-                                                string strDebug = exWhile.Message;
+                                                // The rows read so far are kept.
                                             }
                                         }
                                         int intUriCounter = 0;
@@ -1938,38 +1937,30 @@ namespace MagicFolderCreator
                         cmd.CommandText = strCommand;
                         using (SqlDataReader dr = cmd.ExecuteReader())
                         {
-                            try
+                            MagicFileType magicFile = new MagicFileType();
+                            int intPercentage = 0;
+                            while (dr.Read())
                             {
-                                MagicFileType magicFile = new MagicFileType();
-                                int intPercentage = 0;
-                                while (dr.Read())
+                                intPercentage++;
+                                // The progress value cycles 10, 20 ... 100, then 0, so it
+                                // shows activity and not completion.
+                                if (intPercentage > 10)
                                 {
-                                    intPercentage++;
-                                    // The progress value cycles 10, 20 ... 100, then 0, so it
-                                    // shows activity and not completion.
-                                    if (intPercentage > 10)
-                                    {
-                                        intPercentage = 0;
-                                    }
-                                    // worker and e must be non-null here. Any exception from them,
-                                    // or from the read, fails the search.
-                                    if (worker.CancellationPending == true)
-                                    {
-                                        e.Cancel = true;
-                                        break;
-                                    }
-                                    worker.ReportProgress(intPercentage * 10);
-                                    magicFile.Path = dr["Path"].ToString();
-                                    magicFile.Time = dr["LastAccess"].ToString();
-                                    magicFile.Description = dr["Description"].ToString();
-                                    magicFile.Type = "file";
-                                    alStuff.Add(magicFile);
+                                    intPercentage = 0;
                                 }
-                            }
-                            catch (System.Exception exWhile)
-                            {
-                                string strDebug = exWhile.Message;
-                                throw;
+                                // worker and e must be non-null here. Any exception from them,
+                                // or from the read, fails the search.
+                                if (worker.CancellationPending == true)
+                                {
+                                    e.Cancel = true;
+                                    break;
+                                }
+                                worker.ReportProgress(intPercentage * 10);
+                                magicFile.Path = dr["Path"].ToString();
+                                magicFile.Time = dr["LastAccess"].ToString();
+                                magicFile.Description = dr["Description"].ToString();
+                                magicFile.Type = "file";
+                                alStuff.Add(magicFile);
                             }
                         }
                     }
@@ -2088,34 +2079,26 @@ namespace MagicFolderCreator
                         cmd.CommandText = strCommand;
                         using (SqlDataReader dr = cmd.ExecuteReader())
                         {
-                            try
+                            MagicFileType magicFile = new MagicFileType();
+                            int intPercentage = 0;
+                            while (dr.Read())
                             {
-                                MagicFileType magicFile = new MagicFileType();
-                                int intPercentage = 0;
-                                while (dr.Read())
+                                intPercentage++;
+                                if (intPercentage > 10)
                                 {
-                                    intPercentage++;
-                                    if (intPercentage > 10)
-                                    {
-                                        intPercentage = 0;
-                                    }
-                                    if (worker.CancellationPending == true)
-                                    {
-                                        e.Cancel = true;
-                                        break;
-                                    }
-                                    worker.ReportProgress(intPercentage * 10);
-                                    magicFile.Path = dr["URL"].ToString();
-                                    magicFile.Time = dr["LastAccess"].ToString();
-                                    magicFile.Description = dr["Title"].ToString();
-                                    magicFile.Type = "web";
-                                    alStuff.Add(magicFile);
+                                    intPercentage = 0;
                                 }
-                            }
-                            catch (System.Exception exWhile)
-                            {
-                                string strDebug = exWhile.Message;
-                                throw;
+                                if (worker.CancellationPending == true)
+                                {
+                                    e.Cancel = true;
+                                    break;
+                                }
+                                worker.ReportProgress(intPercentage * 10);
+                                magicFile.Path = dr["URL"].ToString();
+                                magicFile.Time = dr["LastAccess"].ToString();
+                                magicFile.Description = dr["Title"].ToString();
+                                magicFile.Type = "web";
+                                alStuff.Add(magicFile);
                             }
                         }
                     }
@@ -2218,35 +2201,27 @@ namespace MagicFolderCreator
                         cmd.CommandText = strCommand;
                         using (SqlDataReader dr = cmd.ExecuteReader())
                         {
-                            try
-                            {
-                                MagicFileType magicFile = new MagicFileType();
+                            MagicFileType magicFile = new MagicFileType();
 
-                                int intPercentage = 0;
-                                while (dr.Read())
-                                {
-                                    intPercentage++;
-                                    if (intPercentage > 10)
-                                    {
-                                        intPercentage = 0;
-                                    }
-                                    if (worker.CancellationPending == true)
-                                    {
-                                        e.Cancel = true;
-                                        break;
-                                    }
-                                    worker.ReportProgress(intPercentage * 10);
-                                    magicFile.Path = dr["Path"].ToString();
-                                    magicFile.Time = dr["LastAccess"].ToString();
-                                    magicFile.Description = dr["Description"].ToString();
-                                    magicFile.Type = "folder";
-                                    alStuff.Add(magicFile);
-                                }
-                            }
-                            catch (System.Exception exWhile)
+                            int intPercentage = 0;
+                            while (dr.Read())
                             {
-                                string strDebug = exWhile.Message;
-                                throw;
+                                intPercentage++;
+                                if (intPercentage > 10)
+                                {
+                                    intPercentage = 0;
+                                }
+                                if (worker.CancellationPending == true)
+                                {
+                                    e.Cancel = true;
+                                    break;
+                                }
+                                worker.ReportProgress(intPercentage * 10);
+                                magicFile.Path = dr["Path"].ToString();
+                                magicFile.Time = dr["LastAccess"].ToString();
+                                magicFile.Description = dr["Description"].ToString();
+                                magicFile.Type = "folder";
+                                alStuff.Add(magicFile);
                             }
                         }
                     }
@@ -2342,9 +2317,9 @@ namespace MagicFolderCreator
                                     alStuff.Add(magicFile);
                                 }
                             }
-                            catch (System.Exception exWhile)
+                            catch (System.Exception)
                             {
-                                string strDebug = exWhile.Message;
+                                // The rows read so far are kept.
                             }
                         }
                     }
@@ -2437,12 +2412,11 @@ namespace MagicFolderCreator
             {
                 MessageBox.Show("Failed to connect to database engine type: 'VistaDB'. Please try a different database engine type.");
             }
-            SqlConnection conn = null;
             ArrayList alAccounts = new ArrayList();
             string strRet;
             bool bRet = true;
             //Get New Topics
-            using (SqlConnection conn2 = conn = new SqlConnection(strCom))
+            using (SqlConnection conn = new SqlConnection(strCom))
             {
                 if (conn == null)
                 {
@@ -2483,9 +2457,8 @@ namespace MagicFolderCreator
                                 alAccounts.Add(strRet);
                             }
                         }
-                        catch (Exception exZero)
+                        catch (Exception)
                         {
-                            string strDebug = exZero.Message;
                             // A read error returns null, even when some accounts were already
                             // read.
                             bRet = false;
