@@ -39,7 +39,7 @@ namespace Ralvavan.WebServices
 		private bool getDatabaseInfo()
 		{
 
-			bool isSucccess = false;
+			bool isSuccess = false;
 			
 			// Up to three attempts. A row count of zero, or of 100 and above, ends the loop at
 			// once without success. An "Error" table or an exception tries again.
@@ -60,7 +60,7 @@ namespace Ralvavan.WebServices
 									if(dt.TableName == "Error") //Tranaction error by the UltiDev proxy.
 									{
 										MessageBox.Show("RALVAVAN Issue: Failed to get local RALVAVAN server list from the RALVAVAN Web Services. Issue# RalvavanWebservice 0806010832. \nSolution: Make sure your Intranet setting of Internet Explore is allowed. Also if this is the first time this application is launched, try again after your security software has granted this application to run. If the problem persists, try with your firewall and anti-virus software turned off. It could have been blocked by your firewall setting.");
-										isSucccess = false;
+										isSuccess = false;
 									}
 									else
 									{
@@ -80,13 +80,13 @@ namespace Ralvavan.WebServices
 											i++;
 										}
 
-										isSucccess = true;
+										isSuccess = true;
 										break;
 									}
 								}
 								else
 								{
-									isSucccess = false;
+									isSuccess = false;
 									break;
 								}
 
@@ -95,7 +95,7 @@ namespace Ralvavan.WebServices
 				}
 				catch(Exception x)
 				{
-					isSucccess = false;
+					isSuccess = false;
 
 					MessageBox.Show(iMindMessages.n17(x.Message));	
 					iMindMessages.sendErrorEmailToRALVAVAN("RALVAVAN Error:Issue while trying to retrieve the sever list from RALVAVAN Services, Error #0907221140", "[Add your message here...] " + iMindMessages.n17(x.Message));
@@ -108,14 +108,14 @@ namespace Ralvavan.WebServices
 
 			}//end trying to get the sever list 3 times
 
-			if(!isSucccess)	//if it is not successful for all 3 times to repeat to pull data from UltiDev
+			if(!isSuccess)	//if it is not successful for all 3 times to repeat to pull data from UltiDev
 			{
 				// Shown once after all attempts, not per attempt.
 				iMindMessages.showFlashMessage("Warning #0907221141:" + iMindMessages.n21, 3000, 100d);
 			}
 
 
-			return isSucccess;
+			return isSuccess;
 		}
 
 
